@@ -14,24 +14,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
-namespace ChildProcess
+namespace ChildProcess.Windows
 {
-    /// <summary>
-    /// Inherited plus the inherit flag in the Loaded lookup means subclasses of a marked window
-    /// also get corners.
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
-    public class SetCornerForWindowAttribute : System.Attribute
-    {
-        /// <summary>
-        /// Defaults to the shared corner size unless set where the attribute is applied.
-        /// </summary>
-        public Int32 cornerSize { get; set; } = ConstDefine.windowCornerSize;
-        public void SetCorner(Window window)
-        {
-            ConstDefine.SetCorner(window, cornerSize);
-        }
-    }
     /// <summary>
     /// Base for the progress windows. It mirrors content for right-to-left languages, adjusts
     /// tall-script text, and runs the screenshot cycle for language tests.

@@ -25,11 +25,12 @@ public class LanguageMethod
     {
         try
         {
-            // The file is opened and parsed again on every call. For example, "en-US" reads
-            // ChildProcess.Source.Language.en-US.xml.
-            using var languageStream = Assembly.GetExecutingAssembly()
-                .GetManifestResourceStream($"ChildProcess.Source.Language.{lang}.xml");
-            if (languageStream == null) return "";
+            // The file is opened and parsed again on every call. For example, "en-US" reads the
+            // running app's own <root>.Source.Language.en-US.xml (ChildProcess., SetUp.).
+            var assembly = Assembly.GetExecutingAssembly();
+            var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith($".Source.Language.{lang}.xml"));
+            if (name == null) return "";
+            using var languageStream = assembly.GetManifestResourceStream(name);
 
             var doc = XDocument.Load(languageStream);
             // If a key appears more than once, the first element wins.
