@@ -8,6 +8,7 @@ namespace Examples
         static readonly Dictionary<string, Action> All = new Dictionary<string, Action>
         {
             { "launcher", LauncherExample.Run },
+            { "account", AccountExample.Run },
         };
 
         public static int Main(string[] args)
