@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using Uninstall;
 
 namespace SetUp {
 	public class InstalledFilePath {
@@ -163,6 +165,63 @@ namespace SetUp {
 				catch {
 				}
 			}
+		}
+
+		/// <summary>
+		/// The install folder that the uninstall key names, or null when there is none.
+		/// </summary>
+		public static string GetInstalledPath() {
+			return UninstallRegister().ReadRegeditKey("InstallLocation")?.ToString();
+		}
+
+		/// <summary>
+		/// Removes the earlier install that the uninstall key names, copies the listed files and
+		/// folders that sourcePath holds to targetPath, then writes the uninstall key. progress gets
+		/// the share done, from 0 to 1, after each file.
+		/// </summary>
+		public static void Install(string sourcePath, string targetPath, Action<double> progress) {
+			string oldPath = GetInstalledPath();
+			if (!string.IsNullOrEmpty(oldPath) && Directory.Exists(oldPath)) {
+				DeleteOldFiles(oldPath);
+			}
+			Directory.CreateDirectory(targetPath);
+			var files = new List<string>();
+			foreach (string file in FilesList) {
+				if (File.Exists(Path.Combine(sourcePath, file))) {
+					files.Add(file);
+				}
+			}
+			foreach (string dir in DirsList) {
+				string from = Path.Combine(sourcePath, dir);
+				if (Directory.Exists(from)) {
+					foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
+						files.Add(file.Substring(sourcePath.TrimEnd('\\', '/').Length + 1));
+					}
+				}
+			}
+			for (int i = 0; i < files.Count; i++) {
+				string target = Path.Combine(targetPath, files[i]);
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(Path.Combine(sourcePath, files[i]), target, true);
+				progress?.Invoke((i + 1) / (double)files.Count);
+			}
+			Register register = UninstallRegister();
+			register.WriteRegeditKey("InstallLocation", targetPath);
+			register.WriteRegeditKey("DisplayName", ConstDefine.ExeName);
+			register.WriteRegeditKey("UninstallString", "\"" + Path.Combine(targetPath, "Uninstall.exe") + "\"");
+			register.WriteRegeditKey("AllowDcs", ConstDefine.AllowDcs ? 1 : 0);
+		}
+
+		/// <summary>
+		/// Removes the installed product from installPath and deletes its uninstall key.
+		/// </summary>
+		public static void Uninstall(string installPath) {
+			DeleteOldFiles(installPath);
+			UninstallRegister().DeleteSubKeyTree();
+		}
+
+		private static Register UninstallRegister() {
+			return new Register { SubKey = ConstDefine.UninstallKey, Domain = RegDomain.LocalMachine };
 		}
 	}
 }

@@ -39,7 +39,7 @@ namespace SetUp
                 Current.Resources.MergedDictionaries.Clear();
                 // Style loading failures are swallowed here, so startup goes on without these
                 // dictionaries instead of exiting.
-                ResourceDictionary res = (ResourceDictionary)LoadComponent(new Uri("/ValteLin;component/Source/Styles/" + Commonlib.SystemInfoes.GetLanguageStyleName() + ".xaml", UriKind.Relative));
+                ResourceDictionary res = (ResourceDictionary)LoadComponent(new Uri("/ValteLin;component/Source/Styles/" + Commonlib.SystemInfoes.GetCurrentLanguageForPic() + ".xaml", UriKind.Relative));
                 this.Resources.MergedDictionaries.Add(res);
 
                 res = (ResourceDictionary)LoadComponent(new Uri("/ValteLin;component/Source/Styles/SystemStyles.xaml", UriKind.Relative));

@@ -1,0 +1,63 @@
+using Microsoft.Win32;
+
+namespace Uninstall
+{
+    public enum RegDomain
+    {
+        ClassesRoot,
+        CurrentUser,
+        LocalMachine,
+        User,
+        CurrentConfig,
+    }
+
+    /// <summary>
+    /// Reads and writes the values of one registry key, SubKey under Domain.
+    /// </summary>
+    public class Register
+    {
+        public string SubKey { get; set; }
+
+        public RegDomain Domain { get; set; }
+
+        /// <summary>
+        /// The value, or null when the key or the value is missing.
+        /// </summary>
+        public object ReadRegeditKey(string name)
+        {
+            using (var key = Root().OpenSubKey(KeyPath()))
+                return key?.GetValue(name);
+        }
+
+        public void WriteRegeditKey(string name, object value)
+        {
+            using (var key = Root().CreateSubKey(KeyPath()))
+                key.SetValue(name, value);
+        }
+
+        /// <summary>
+        /// Deletes the key with its values and subkeys; a missing key is not an error.
+        /// </summary>
+        public void DeleteSubKeyTree()
+        {
+            Root().DeleteSubKeyTree(KeyPath(), false);
+        }
+
+        private string KeyPath()
+        {
+            return SubKey.TrimEnd('\\');
+        }
+
+        private RegistryKey Root()
+        {
+            switch (Domain)
+            {
+                case RegDomain.ClassesRoot: return Registry.ClassesRoot;
+                case RegDomain.CurrentUser: return Registry.CurrentUser;
+                case RegDomain.User: return Registry.Users;
+                case RegDomain.CurrentConfig: return Registry.CurrentConfig;
+                default: return Registry.LocalMachine;
+            }
+        }
+    }
+}
