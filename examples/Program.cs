@@ -9,6 +9,7 @@ namespace Examples
         {
             { "launcher", LauncherExample.Run },
             { "account", AccountExample.Run },
+            { "toast", ToastExample.Run },
         };
 
         public static int Main(string[] args)

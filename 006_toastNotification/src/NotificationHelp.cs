@@ -84,7 +84,7 @@ namespace toastNotification
 
                 log.Info($" ToastNotificationManagerCompat_OnActivated eventCallback callbackParam:{JsonConvert.SerializeObject(callbackParam)} ");
 
-                if (eventCallback == null)
+                if (eventCallback != null)
                 {
                     log.Info("eventCallback is not null and do callback");
                     eventCallback?.Invoke(ObjectToBytes(callbackParam));
