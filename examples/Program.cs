@@ -10,6 +10,7 @@ namespace Examples
             { "launcher", LauncherExample.Run },
             { "account", AccountExample.Run },
             { "toast", ToastExample.Run },
+            { "dragout", DragOutExample.Run },
         };
 
         public static int Main(string[] args)

@@ -8,6 +8,7 @@ using VelriVo.Util;
 using System.Linq;
 using System.Collections.Generic;
 using static CopyAndPaste.FileDescriptor;
+using DataObject = System.Windows.Forms.DataObject;
 
 namespace CopyAndPaste
 {

@@ -16,7 +16,7 @@ namespace VelriVo.DragOut
     [ComImport]
     [GuidAttribute("3D8B0590-F691-11d2-8EA9-006097DF5BD4")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIUnknown)]
-    interface IAsyncOperation
+    public interface IAsyncOperation
     {
         void SetAsyncMode([In] int fDoOpAsync);
         void GetAsyncMode(out int pfIsOpAsync);
