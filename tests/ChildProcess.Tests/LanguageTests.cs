@@ -3,7 +3,6 @@ using Xunit;
 
 namespace ChildProcess.Tests
 {
-    [Collection("language")]
     public class LanguageTests
     {
         [Fact]
