@@ -4,11 +4,8 @@ namespace Uninstall
 {
     public enum RegDomain
     {
-        ClassesRoot,
         CurrentUser,
         LocalMachine,
-        User,
-        CurrentConfig,
     }
 
     /// <summary>
@@ -50,14 +47,7 @@ namespace Uninstall
 
         private RegistryKey Root()
         {
-            switch (Domain)
-            {
-                case RegDomain.ClassesRoot: return Registry.ClassesRoot;
-                case RegDomain.CurrentUser: return Registry.CurrentUser;
-                case RegDomain.User: return Registry.Users;
-                case RegDomain.CurrentConfig: return Registry.CurrentConfig;
-                default: return Registry.LocalMachine;
-            }
+            return Domain == RegDomain.CurrentUser ? Registry.CurrentUser : Registry.LocalMachine;
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the Windows toast platform (Windows.UI.Notifications), which exists only on Windows.
 // It keeps real state: a toast shown through a notifier stays in its app's history until it is
-// hidden, removed, expired, cleared or acted on. Click, PressButton, ClickInActionCenter and
-// Dismiss act as the user would.
+// hidden, removed, expired, cleared or acted on. PressButton, ClickInActionCenter and Dismiss act
+// as the user would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,12 +81,6 @@ namespace Windows.UI.Notifications
 
         /// <summary>The app whose history holds this toast, once shown.</summary>
         internal string AppId { get; set; }
-
-        /// <summary>The user clicks the toast's body while it is shown.</summary>
-        public void Click()
-        {
-            Activate(Content.Root?.Attribute("launch")?.Value, null);
-        }
 
         /// <summary>The user presses the button at index, with these inputs chosen.</summary>
         public void PressButton(int index, ValueSet userInput = null)
