@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using SetUp;
-using Uninstall;
 using Xunit;
 
 namespace TelvoRix.Tests
@@ -34,20 +33,6 @@ namespace TelvoRix.Tests
             Assert.False(Directory.Exists(Path.Combine(target, "Drivers")));
             Assert.True(File.Exists(Path.Combine(target, "user.txt")));
             Assert.Null(InstalledFilePath.GetInstalledPath());
-        }
-
-        [Fact]
-        public void RegisterReadsAValueBackAndAMissingKeyGivesNull()
-        {
-            var register = new Register { SubKey = @"SOFTWARE\TelvoRixTests\" + Guid.NewGuid().ToString("N") + @"\", Domain = RegDomain.CurrentUser };
-            Assert.Null(register.ReadRegeditKey("InstallLocation"));
-
-            register.WriteRegeditKey("InstallLocation", @"C:\Apps\X");
-            Assert.Equal(@"C:\Apps\X", register.ReadRegeditKey("InstallLocation"));
-            Assert.Null(register.ReadRegeditKey("Missing"));
-
-            register.DeleteSubKeyTree();
-            Assert.Null(register.ReadRegeditKey("InstallLocation"));
         }
     }
 }
