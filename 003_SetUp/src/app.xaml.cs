@@ -24,6 +24,12 @@ namespace SetUp
 
         }
 
+        /// <summary>
+        /// app.xaml sets nothing, so the markup compiler writes no InitializeComponent; ManagedEntry calls this one.
+        /// </summary>
+        public void InitializeComponent()
+        {
+        }
 
 
         /// <summary>
