@@ -97,9 +97,9 @@ namespace ChildProcess
                         if (width > 0) w.Width = width;
                         if (height > 0) w.Height = height;
 
-                        // For the main window, x and y are the centre. For example, x=960, y=540
-                        // with 400x150 gives left 760, top 465.
-                        PlaceWindowInWorkArea(w, x - width / 2.0, y - height / 2.0);
+                        // For the main window, x and y are the centre of the size it now has. For
+                        // example, x=960, y=540 with 400x150 gives left 760, top 465.
+                        PlaceWindowInWorkArea(w, x - w.Width / 2.0, y - w.Height / 2.0);
 
                         w.Show();
                         ChildProcessLog.Info("ChildProcess", $"ProgressWindow.Show done Left={w.Left}, Top={w.Top}, workArea={SystemParameters.WorkArea}");

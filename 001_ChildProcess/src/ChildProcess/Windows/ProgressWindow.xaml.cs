@@ -254,9 +254,9 @@ namespace ChildProcess.Windows
                     val = 0;
                 }
 
-                // Values up to 1 count as fractions and larger ones as percentages. For example,
-                // 0.42 becomes 42, 42 stays 42 and 250 is capped at 100. Exactly 1 becomes 100.
-                double normalized = val <= 1 ? val * 100 : val;
+                // Values below 1 count as fractions and others as percentages. For example,
+                // 0.42 becomes 42, 42 stays 42 and 250 is capped at 100. Exactly 1 is one percent.
+                double normalized = val < 1 ? val * 100 : val;
                 if (normalized > 100)
                 {
                     normalized = 100;
