@@ -89,7 +89,9 @@ namespace SetUp
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // Needs a selected item. With none, SelectedItem is null.
+            // With no selected item, SelectedItem is null and the language stays as it is.
+            if (cmbxLang.SelectedItem == null)
+                return;
             Commonlib.SystemInfoes.CurrentLanguageName = cmbxLang.SelectedItem.ToString();
         }
 
@@ -111,9 +113,11 @@ namespace SetUp
                 Directory.CreateDirectory(tmpPath);
             }
             // Seconds entered by the user, parsed with the current culture, become milliseconds:
-            // "1" gives 1000 and "0.5" gives 500. Text that is not a number throws FormatException
-            // here, after the folder exists but before any language is switched.
-            float timspan = float.Parse(textTimeSpan.Text) * 1000;
+            // "1" gives 1000 and "0.5" gives 500. Text that is not a number ends the click here,
+            // after the folder exists but before any language is switched.
+            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+                return;
+            timspan *= 1000;
             // This is the same list built in the constructor. It is enumerated on the pool thread
             // while the combo box also holds it.
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
@@ -166,7 +170,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            float timspan = float.Parse(textTimeSpan.Text) * 1000;
+            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+                return;
+            timspan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -222,7 +228,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            float timspan = float.Parse(textTimeSpan.Text) * 1000;
+            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+                return;
+            timspan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -275,7 +283,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            float timspan = float.Parse(textTimeSpan.Text) * 1000;
+            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+                return;
+            timspan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -327,7 +337,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            float timspan = float.Parse(textTimeSpan.Text) * 1000;
+            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+                return;
+            timspan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
