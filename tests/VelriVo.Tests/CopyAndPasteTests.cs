@@ -56,6 +56,21 @@ namespace VelriVo.Tests
         }
 
         [Fact]
+        public void DescriptorsFromFileInfoEachReadTheFileTheyName()
+        {
+            string first = Path.Combine(root, "first.txt"), second = Path.Combine(root, "second.txt");
+            File.WriteAllText(first, "first bytes");
+            File.WriteAllText(second, "second bytes");
+            var a = FileDescriptor.FromFileInfo(new FILEDESCRIPTOR { cFileName = first });
+            var b = FileDescriptor.FromFileInfo(new FILEDESCRIPTOR { cFileName = second });
+
+            using (var reader = new StreamReader(a.GetStream()))
+                Assert.Equal("first bytes", reader.ReadToEnd());
+            using (var reader = new StreamReader(b.GetStream()))
+                Assert.Equal("second bytes", reader.ReadToEnd());
+        }
+
+        [Fact]
         public void TheTrackerSignalsNestedFoldersAfterTheirFilesAndEmptyFoldersAtOnce()
         {
             string a = Path.Combine(root, "A"), b = Path.Combine(a, "B"), c = Path.Combine(root, "C");

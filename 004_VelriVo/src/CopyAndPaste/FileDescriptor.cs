@@ -22,7 +22,12 @@ namespace CopyAndPaste
         /// <summary>
         /// File Path on local machine
         /// </summary>
-        static string filePath;
+        string filePath;
+
+        /// <summary>
+        /// Held while mStatus is set, so a cancel is never overwritten by the move to DOWNLOADED.
+        /// </summary>
+        private readonly object statusLock = new object();
 
         public virtual Func<Stream> GetStream { get; set; }
 
@@ -97,7 +102,9 @@ namespace CopyAndPaste
             FileDescriptor result = new FileDescriptor();
             if (getStream == null)
             {
-                result.GetStream = () => { return GetRemoteStream(); };
+                // The descriptor's name is the local file that is read when the stream is asked for.
+                result.filePath = descriptor.cFileName;
+                result.GetStream = () => { return result.GetRemoteStream(); };
             }
             else
             {
@@ -126,7 +133,10 @@ namespace CopyAndPaste
 
         public void SetFdStatus(int value)
         {
-            mStatus = value;
+            lock (statusLock)
+            {
+                mStatus = value;
+            }
         }
 
         public int GetFdStatus()
@@ -134,7 +144,7 @@ namespace CopyAndPaste
             return mStatus;
         }
 
-        private static Stream GetRemoteStream()
+        private Stream GetRemoteStream()
         {
             try
             {
@@ -147,8 +157,9 @@ namespace CopyAndPaste
                     return ms;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LogManager.GetLogger(typeof(CopyAndPasteDLL)).Error("CopyAndPaste FileDescriptor GetRemoteStream error:" + ex.Message);
                 return null;
             }
         }
@@ -214,7 +225,12 @@ namespace CopyAndPaste
                             // holds a write handle. Other IOExceptions, such as the file vanishing
                             // after File.Exists, go to the outer catch.
                             readStream = new FileStream(currentPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                            fd.mStatus = (int)FDStatus.DOWNLOADED;
+                            // A cancel or failure set meanwhile through SetFdStatus is kept.
+                            lock (fd.statusLock)
+                            {
+                                if (fd.mStatus == (int)FDStatus.DOWNLOADING)
+                                    fd.mStatus = (int)FDStatus.DOWNLOADED;
+                            }
                             log.Info("GetRemoteStream finalized readable local file " + currentPath);
                             break;
                         }
@@ -231,6 +247,7 @@ namespace CopyAndPaste
                 if (fd.mStatus != (int)FDStatus.DOWNLOADED)
                 {
                     log.Info("GetRemoteStream canceled, return empty stream " + fd.Descriptor.cFileName);
+                    readStream?.Dispose();
                     return new MemoryStream();
                 }
 

@@ -16,7 +16,7 @@ namespace VelriVo.DragOut
         /// </summary>
         private static int GenerateTaskId()
         {
-            var r = new Random((int)(DateTime.Now.Ticks & 0xFFFF));
+            var r = new Random(Guid.NewGuid().GetHashCode());
             return r.Next();
         }
 

@@ -98,8 +98,12 @@ namespace VelriVo.DragOut
                 encoder.Save(ms);
                 ms.Position = 0;
 
-                Bitmap bitmap = new Bitmap(ms);
-                return bitmap;
+                // A Bitmap read from a stream needs that stream for its whole life, so the caller
+                // gets a copy that owns its pixels.
+                using (Bitmap bitmap = new Bitmap(ms))
+                {
+                    return new Bitmap(bitmap);
+                }
             }
         }
 
