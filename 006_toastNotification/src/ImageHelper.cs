@@ -60,7 +60,8 @@ namespace toastNotification
             catch (Exception ex)
             {
                 log.Error("ShowToast error:" + ex.Message+" ");
-                return imagePath;
+                // A picture that was never written falls back to the dial icon.
+                return System.IO.File.Exists(imagePath) ? imagePath : System.IO.Path.Combine(AppContext.BaseDirectory, "../src/assets/rcion/dialPhone.png");
             }
         }
 

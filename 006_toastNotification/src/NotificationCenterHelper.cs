@@ -71,8 +71,8 @@ public class NotificationCenterHelper
                 // 禁用操作中心的标志
                 log.Info("OpenNotificationCenter start");
                 Registry.SetValue(PolicyPath, DisableKey, 0, RegistryValueKind.DWord);
-                // The policy change only takes effect after Explorer restarts, and the shortcut is
-                // sent straight after without waiting for Explorer to come back.
+                // The policy change only takes effect after Explorer restarts; the shortcut is sent
+                // once the new Explorer is idle, or after 10 s.
                 RestartExplorer();
             }
 
@@ -128,8 +128,16 @@ public class NotificationCenterHelper
     {
 
         // 重启资源管理器进程
-        Process.Start("taskkill", "/f /im explorer.exe");
+        using (Process kill = Process.Start("taskkill", "/f /im explorer.exe"))
+        {
+            kill?.WaitForExit();
+        }
 
-        Process.Start("explorer.exe");
+        using (Process explorer = Process.Start("explorer.exe"))
+        {
+            // An explorer.exe that hands over to a shell still running exits at once, and the
+            // shortcut is then sent all the same.
+            try { explorer?.WaitForInputIdle(10000); } catch (InvalidOperationException) { }
+        }
     }
 }

@@ -144,13 +144,13 @@ namespace toastNotification
         /// <returns></returns>
         public static string ShowToast(int notificationType, IntPtr ptr)
         {
-            isCurrentSilent = true;
+            isCurrentSilent = false;
             return ShowToast(notificationType, 0, ptr);
         }
 
         public static string ShowSilentToast(int notificationType, IntPtr ptr)
         {
-            isCurrentSilent = false;
+            isCurrentSilent = true;
             return ShowToast(notificationType, 1, ptr);
         }
 

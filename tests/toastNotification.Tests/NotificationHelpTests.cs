@@ -92,13 +92,14 @@ namespace toastNotification.Tests
             Assert.Equal("call-7", (string)callback["key"]);
             Assert.Equal(1, (int)callback["NotificationType"]);
             Assert.Equal("On my way", (string)callback["msg"]);
+            Assert.False((bool)callback["silent"]);
             Assert.Empty(Shown("call-7"));
         }
 
         [Fact]
         public void AClickInTheActionCentreReachesTheCallback()
         {
-            Show(0, App("later"));
+            Show(0, App("later"), silent: true);
 
             Shown("later")[0].ClickInActionCenter();
 
@@ -106,6 +107,7 @@ namespace toastNotification.Tests
             Assert.Equal("click", (string)callback["ActionType"]);
             Assert.Equal("later", (string)callback["key"]);
             Assert.Equal(0, (int)callback["NotificationType"]);
+            Assert.True((bool)callback["silent"]);
         }
 
         [Fact]
