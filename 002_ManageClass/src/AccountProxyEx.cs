@@ -53,8 +53,21 @@ namespace ManageClass
             return flag;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        /// <summary>
+        /// The native instance is destroyed once, by Dispose or else by the finalizer.
+        /// </summary>
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
+            if (this.m_proxy != null)
+            {
+                NativeAccountProxy.DestroyInstance(this.m_proxy);
+                this.m_proxy = null;
+            }
+        }
+
+        ~AccountProxyEx()
+        {
+            this.Dispose(false);
         }
 
         public void Dispose()

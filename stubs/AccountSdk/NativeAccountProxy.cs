@@ -32,6 +32,11 @@ namespace ManageClass
             return proxy;
         }
 
+        public static void DestroyInstance(AccountProxy* proxy)
+        {
+            Marshal.FreeHGlobal((IntPtr)proxy);
+        }
+
         public static void GetNoneAccountHashData(AccountProxy* proxy, uint inLength, byte* outData, uint* outLen)
         {
             Write(MachineHash(), inLength, outData, outLen);
