@@ -322,8 +322,8 @@ namespace SolnenexTools.ProcessChild
                 long bottomArgY = Math.Max(0, sh - winHeight - 70);
                 // byWindowType: miniWindow（右下・ポップアップ方式）
                 const string winType = "miniWindow";
-                // The icon type is the last argument, so it must stay a single token. Extensions
-                // come from paths and normally have no spaces.
+                // The icon type is the last argument and must stay a single token, so it is quoted
+                // below; quotes and trailing backslashes, which no icon type holds, are dropped.
                 string iconType = ResolveChildProcessIconType(infoJson);
                 SafeLog($"StartProcess layout screen={sw}x{sh} pos=({rightArgX},{bottomArgY}) winType={winType} iconType={iconType}");
 
@@ -348,7 +348,7 @@ namespace SolnenexTools.ProcessChild
                     $"{winWidth} {winHeight} " +
                     $"{rightArgX} {bottomArgY} " +
                     $"{winType} " +    // byWindowType: miniWindow（右下・ポップアップ方式）
-                    $"{iconType}";     // toastWindowIconType
+                    $"\"{iconType.Replace("\"", string.Empty).TrimEnd('\\')}\"";     // toastWindowIconType
 
                 SafeLog("Start ChildProcess: \"" + exePath + "\" " + args);
                 // Process.Start is not used here. This call goes through CreateProcess directly so
@@ -386,7 +386,10 @@ namespace SolnenexTools.ProcessChild
                 // 起動直後に最初のメッセージを送る
                 _writer.WriteLine("0");
 
-                _sendTask = Task.Run(() => SendLoop(_cts.Token));
+                // The token is taken now, so a stop or restart before the loop starts cannot hand it
+                // null or the next session's token.
+                CancellationToken token = _cts.Token;
+                _sendTask = Task.Run(() => SendLoop(token));
                 // The session id is captured now, so later restarts make this listener ignore
                 // cancel lines.
                 _listenTask = ListenToChildAsync(_cts.Token, cb, sessionId);
