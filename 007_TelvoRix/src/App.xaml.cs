@@ -177,8 +177,8 @@ namespace TelvoRix
         }
 
         /// <summary>
-        /// Recursive copy that overwrites existing files. Any exception is swallowed, so an error
-        /// leaves the rest of that folder uncopied without notice.
+        /// Recursive copy that overwrites existing files. An error leaves the rest of that folder
+        /// uncopied and is written to the setup log.
         /// </summary>
         public void CopyFile(string sourcePath, string savePath)
         {
@@ -206,9 +206,9 @@ namespace TelvoRix
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                LogHelper.WriteLog("CopyFile: " + ex.ToString());
             }
         }
     }
