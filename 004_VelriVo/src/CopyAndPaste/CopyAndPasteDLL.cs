@@ -10,7 +10,7 @@ namespace CopyAndPaste
     /// <summary>
     /// What a paste tells the host when a file's contents are asked for.
     /// </summary>
-    public class CallbackMsessage
+    public class CallbackMessage
     {
         public int TaskId { get; set; }
         public int FileStatus { get; set; }

@@ -190,7 +190,7 @@ namespace CopyAndPaste
                 {
                     return null;
                 }
-                var cb = new CallbackMsessage
+                var cb = new CallbackMessage
                 {
                     TaskId = fd.mTaskId,
                     FileStatus = 0,

@@ -42,23 +42,23 @@ namespace VelriVo.DragOut
             int taskId = GenerateTaskId();
             // A null pointer is read as an empty string, so the check below rejects it with -1.
             string filePaths = pfilePaths == IntPtr.Zero ? "" : SolneNexCommon.Utf8PtrToString(pfilePaths);
-            string strCallerMoudle = callerModule == IntPtr.Zero ? "" : SolneNexCommon.Utf8PtrToString(callerModule);
-            if (string.IsNullOrEmpty(filePaths) || string.IsNullOrEmpty(strCallerMoudle))
+            string strCallerModule = callerModule == IntPtr.Zero ? "" : SolneNexCommon.Utf8PtrToString(callerModule);
+            if (string.IsNullOrEmpty(filePaths) || string.IsNullOrEmpty(strCallerModule))
             {
                 log.Debug("FileDragOutSDK DragFileFromMobile path or callerModule is empty.");
                 return -1;
             }
 
-            log.Debug("FileDragOutSDK DragFileFromMobile callerModule:" + strCallerMoudle + " filePathsLength:" + filePaths.Length);
+            log.Debug("FileDragOutSDK DragFileFromMobile callerModule:" + strCallerModule + " filePathsLength:" + filePaths.Length);
             //根据callerModule参数区分模块调用
             Func<string, int, string, FileDragOutDelegate, int> func = null;
             // Only these three module names are routed. "Other" and any unknown name return -1
             // without calling a handler.
-            if (strCallerMoudle == "ScreenCast" || strCallerMoudle == "KeyboardMouse")
+            if (strCallerModule == "ScreenCast" || strCallerModule == "KeyboardMouse")
             {
                 func = objectMgr.DragFileFromMobileByHelperForm;
             }
-            else if(strCallerMoudle == "FileManager")
+            else if(strCallerModule == "FileManager")
             {
                 func = objectMgr.StartFileDragOut;
             }
@@ -68,7 +68,7 @@ namespace VelriVo.DragOut
             }
 
             // The module name is passed on because ScreenCast and KeyboardMouse share one handler.
-            var ret = func(strCallerMoudle, taskId, filePaths, cb);
+            var ret = func(strCallerModule, taskId, filePaths, cb);
             if (ret != 0)
             {
                 // The handler's nonzero code is returned as is, in place of the task id.
