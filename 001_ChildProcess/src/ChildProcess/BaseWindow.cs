@@ -268,7 +268,7 @@ namespace ChildProcess.Windows
             if (element == null)
                 return;
 
-            DpiScale dpi = VisualTreeHelper.GetDpi((System.Windows.Media.Visual)element);
+            DpiScale dpi = VisualTreeHelper.GetDpi(element);
             int width = (int)Math.Ceiling(element.ActualWidth * dpi.DpiScaleX);
             int height = (int)Math.Ceiling(element.ActualHeight * dpi.DpiScaleY);
             if (width <= 0 || height <= 0)

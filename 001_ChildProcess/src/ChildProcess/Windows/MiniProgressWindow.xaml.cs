@@ -50,7 +50,7 @@ namespace ChildProcess.Windows
         /// This is null when no out handle was given or connecting failed. SendMessage then only
         /// logs.
         /// </summary>
-        readonly AnonymousPipeClientStream pipeServer;
+        readonly AnonymousPipeClientStream pipeOut;
         readonly string fileIconType;
         /// <summary>语言测试是否正在进行，防止重复触发。</summary>
         bool _isRunningLangTest;
@@ -82,7 +82,7 @@ namespace ChildProcess.Windows
                 try
                 {
                     // 小进度：父端是读者（AnonymousPipeServerStream(In,...)），子端必须是 Out 客户端
-                    pipeServer = new AnonymousPipeClientStream(PipeDirection.Out, pipeOutHandle);
+                    pipeOut = new AnonymousPipeClientStream(PipeDirection.Out, pipeOutHandle);
                 }
                 catch (Exception ex)
                 {
@@ -315,7 +315,7 @@ namespace ChildProcess.Windows
                 ChildProcessLog.Info(nameof(MiniProgressWindow), "received 1001, task complete");
                 // Invoke is synchronous, so the bar is at 100 before the 200 ms pause on this
                 // reader thread lets it render ahead of shutdown.
-                this.Dispatcher.Invoke(new Func<double>(() => CurrentValue = 100));
+                this.Dispatcher.Invoke(() => CurrentValue = 100);
                 Thread.Sleep(200);
                 ChildProcessLog.Flush();
                 this.Dispatcher.Invoke(new Action(() =>
@@ -366,7 +366,7 @@ namespace ChildProcess.Windows
                 }
 
                 ChildProcessLog.TryLogProgress(nameof(MiniProgressWindow), normalized, ref lastLoggedProgressMilestone);
-                this.Dispatcher.Invoke(new Func<double>(() => CurrentValue = normalized));
+                this.Dispatcher.Invoke(() => CurrentValue = normalized);
             }
         }
 
@@ -383,12 +383,12 @@ namespace ChildProcess.Windows
             {
                 // The code writes only to a connected, writable pipe. Otherwise the cancel is only
                 // logged.
-                if (pipeServer != null && pipeServer.IsConnected && pipeServer.CanWrite)
+                if (pipeOut != null && pipeOut.IsConnected && pipeOut.CanWrite)
                 {
                     ChildProcessLog.Info(nameof(MiniProgressWindow), "child send: " + message);
                     // The writer is left undisposed, because disposing it would also close
-                    // pipeServer.
-                    StreamWriter sw = new StreamWriter(pipeServer) { AutoFlush = true };
+                    // pipeOut.
+                    StreamWriter sw = new StreamWriter(pipeOut) { AutoFlush = true };
                     sw.WriteLine(message);
                     sw.Flush();
                 }

@@ -45,7 +45,7 @@ namespace ChildProcess.Windows
         /// <summary>
         /// This is null when no out handle was given or connecting failed.
         /// </summary>
-        readonly AnonymousPipeClientStream pipeServer;
+        readonly AnonymousPipeClientStream pipeOut;
         readonly string fileIconType;
         /// <summary>语言测试是否正在进行，防止重复触发。</summary>
         bool _isRunningLangTest;
@@ -73,7 +73,7 @@ namespace ChildProcess.Windows
                 try
                 {
                     // 子端作为 Out 客户端，向父进程写入取消等指令
-                    pipeServer = new AnonymousPipeClientStream(PipeDirection.Out, pipeOutHandle);
+                    pipeOut = new AnonymousPipeClientStream(PipeDirection.Out, pipeOutHandle);
                 }
                 catch (Exception ex)
                 {
@@ -220,7 +220,7 @@ namespace ChildProcess.Windows
                 ChildProcessLog.Info(nameof(ProgressWindow), "received 1001, task complete");
                 // Invoke waits until the bar shows 100. The 200 ms pause on this reader thread
                 // then lets it render before shutdown.
-                this.Dispatcher.Invoke(new Func<double>(() => CurrentValue = 100));
+                this.Dispatcher.Invoke(() => CurrentValue = 100);
                 Thread.Sleep(200);
                 ChildProcessLog.Flush();
                 this.Dispatcher.Invoke(new Action(() =>
@@ -269,7 +269,7 @@ namespace ChildProcess.Windows
                 }
 
                 ChildProcessLog.TryLogProgress(nameof(ProgressWindow), normalized, ref lastLoggedProgressMilestone);
-                this.Dispatcher.Invoke(new Func<double>(() => CurrentValue = normalized));
+                this.Dispatcher.Invoke(() => CurrentValue = normalized);
             }
         }
 
@@ -286,11 +286,11 @@ namespace ChildProcess.Windows
             {
                 // The code writes only to a connected, writable pipe. Otherwise the cancel is only
                 // logged.
-                if (pipeServer != null && pipeServer.IsConnected && pipeServer.CanWrite)
+                if (pipeOut != null && pipeOut.IsConnected && pipeOut.CanWrite)
                 {
                     ChildProcessLog.Info(nameof(ProgressWindow), "child send: " + message);
-                    // The writer is not disposed, since disposing it would also close pipeServer.
-                    StreamWriter sw = new StreamWriter(pipeServer) { AutoFlush = true };
+                    // The writer is not disposed, since disposing it would also close pipeOut.
+                    StreamWriter sw = new StreamWriter(pipeOut) { AutoFlush = true };
                     sw.WriteLine(message);
                     sw.Flush();
                 }
