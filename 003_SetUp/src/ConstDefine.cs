@@ -50,7 +50,7 @@ namespace SetUp
         private static object _mainWin;
 
         /// <summary>Set from LanguageWindow: the progress bar stops moving while it is true.</summary>
-        public static bool HoldProgerss { get; set; }
+        public static bool HoldProgress { get; set; }
 
         /// <summary>Set from LanguageWindow: the installer's picture stops switching.</summary>
         public static bool StopImageSwitch { get; set; }

@@ -100,26 +100,26 @@ namespace SetUp {
 			try {
 				// Appends the separator so names join as a child path, e.g. "C:\App" + "logo.ico"
 				// gives "C:\App\logo.ico". A bare "\" is left as is so the result is not "\\".
-				string text = oldPath;
-				if (!text.Equals("\\")) {
-					text = oldPath + "\\";
+				string folder = oldPath;
+				if (!folder.Equals("\\")) {
+					folder = oldPath + "\\";
 				}
-				foreach (string files in FilesList) {
+				foreach (string file in FilesList) {
 					try {
-						File.Delete(text + files);
+						File.Delete(folder + file);
 					}
 					catch {
 						try {
 							// A null target with flag 4 asks Windows to delete the locked file at
 							// the next reboot instead of moving it.
-							ConstDefine.MoveFileEx(text + files, null, 4u);
+							ConstDefine.MoveFileEx(folder + file, null, 4u);
 						}
 						catch {
 						}
 					}
 				}
-				foreach (string dirs in DirsList) {
-					DeleteFilesAndFolders(text + dirs);
+				foreach (string dir in DirsList) {
+					DeleteFilesAndFolders(folder + dir);
 				}
 			}
 			catch {
@@ -134,14 +134,13 @@ namespace SetUp {
 			if (!Directory.Exists(path)) {
 				return;
 			}
-			string[] files = Directory.GetFiles(path);
-			foreach (string text in files) {
+			foreach (string file in Directory.GetFiles(path)) {
 				try {
-					File.Delete(text);
+					File.Delete(file);
 				}
 				catch {
 					try {
-						ConstDefine.MoveFileEx(text, null, 4u);
+						ConstDefine.MoveFileEx(file, null, 4u);
 					}
 					catch {
 					}
@@ -149,9 +148,8 @@ namespace SetUp {
 			}
 			// Subfolders must be emptied first, because the non-recursive Directory.Delete below
 			// fails on a folder that still has content.
-			files = Directory.GetDirectories(path);
-			foreach (string obj in files) {
-				DeleteFilesAndFolders(obj);
+			foreach (string dir in Directory.GetDirectories(path)) {
+				DeleteFilesAndFolders(dir);
 			}
 			try {
 				Directory.Delete(path);

@@ -364,7 +364,6 @@ namespace SetUp
                             {
                                 string btn1 = Commonlib.LANBETECMethod.GetLanguageText("Btn_Cancel");
                                 string title = Commonlib.LANBETECMethod.GetLanguageText("TipWindow_Title");
-                                string btn2 = Commonlib.LANBETECMethod.GetLanguageText("Btn_Confirm");
                                 string err = Commonlib.LANBETECMethod.GetLanguageText("Tips_IsKillingZenridor");
                                 string btn3 = Commonlib.LANBETECMethod.GetLanguageText("Btn_Install");
 
@@ -384,12 +383,12 @@ namespace SetUp
 
         private void cbxHoldProgress_Checked(object sender, RoutedEventArgs e)
         {
-            ConstDefine.HoldProgerss = true;
+            ConstDefine.HoldProgress = true;
         }
 
         private void cbxHoldProgress_Unchecked(object sender, RoutedEventArgs e)
         {
-            ConstDefine.HoldProgerss = false;
+            ConstDefine.HoldProgress = false;
         }
 
         private void cbxHoldImageSwitch_Unchecked(object sender, RoutedEventArgs e)

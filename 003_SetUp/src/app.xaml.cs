@@ -101,7 +101,7 @@ namespace SetUp
                             // Any second argument other than "0" (after trimming, so also an empty
                             // one) turns AllowDcs on; when it is absent, AllowDcs keeps its
                             // current value.
-                            ConstDefine.AllowDcs = e.Args[1].Trim() == "0" ? false : true;
+                            ConstDefine.AllowDcs = e.Args[1].Trim() != "0";
                         }
                         if (e.Args.Length > 2)
                         {
@@ -155,11 +155,10 @@ namespace SetUp
             try
             {
                 // Path.GetFullPath 会验证路径格式合法性（不检查存在性）
-                string fullPath = Path.GetFullPath(path);
+                Path.GetFullPath(path);
 
                 // 额外检查：路径中不能包含非法字符（如 < > " |）
-                string invalidChars = new string(Path.GetInvalidPathChars());
-                if (path.IndexOfAny(invalidChars.ToCharArray()) >= 0)
+                if (path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
                     return false;
 
                 return true;

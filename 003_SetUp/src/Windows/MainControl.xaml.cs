@@ -105,7 +105,7 @@ namespace SetUp.Windows
                 {
                     InstalledFilePath.Install(source, target, share =>
                     {
-                        while (ConstDefine.HoldProgerss)
+                        while (ConstDefine.HoldProgress)
                             Thread.Sleep(100);
                         Dispatcher.Invoke(() => progressBar.Value = share * 100);
                     });
