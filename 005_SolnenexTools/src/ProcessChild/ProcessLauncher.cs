@@ -411,8 +411,7 @@ namespace SolnenexTools.ProcessChild
                 return exePath;
             try
             {
-                string full = Path.GetFullPath(exePath.Replace('/', Path.DirectorySeparatorChar));
-                return full;
+                return Path.GetFullPath(exePath.Replace('/', Path.DirectorySeparatorChar));
             }
             catch
             {
