@@ -173,14 +173,14 @@ namespace toastNotification
                 string result = "ShowToast success";
                 // The pointer is read as a null-terminated UTF-16 string. The caller keeps
                 // ownership of the memory and must keep it valid during this call.
-                string gbkStr = Marshal.PtrToStringUni(ptr);
-                Console.WriteLine("Data received, length: " + gbkStr?.Length);
-                log.Info($"ShowToast Data received, length:{gbkStr?.Length} ");
+                string jsonStr = Marshal.PtrToStringUni(ptr);
+                Console.WriteLine("Data received, length: " + jsonStr?.Length);
+                log.Info($"ShowToast Data received, length:{jsonStr?.Length} ");
 
                 if (notificationType == 0)
                 {
                     log.Info($"ShowToast Common  notification");
-                    NotificationEntity notificationEntity = JsonConvert.DeserializeObject<NotificationEntity>(gbkStr);
+                    NotificationEntity notificationEntity = JsonConvert.DeserializeObject<NotificationEntity>(jsonStr);
                     // Showing a key that is already cached first removes the old toast from the
                     // Action Center and from every cache, so Add below does not throw on a
                     // duplicate key.
@@ -205,7 +205,7 @@ namespace toastNotification
                     ToastContent toastContent = new ToastContent()
                     {
                         ActivationType = ToastActivationType.Foreground,
-                        Launch = $"action=click&key={notificationEntity.key}&notificationType={0}",
+                        Launch = $"action=click&key={notificationEntity.key}&notificationType=0",
                         Scenario = ToastScenario.Reminder,
                         Visual = new ToastVisual
                         {
@@ -259,7 +259,7 @@ namespace toastNotification
                 else if (notificationType == 1)
                 {
                     log.Info($"ShowToast InCallui  notification start");
-                    IncallNotificationEntity incallNotificationEntity = JsonConvert.DeserializeObject<IncallNotificationEntity>(gbkStr);
+                    IncallNotificationEntity incallNotificationEntity = JsonConvert.DeserializeObject<IncallNotificationEntity>(jsonStr);
                     if (InCalluiNotifications.ContainsKey(incallNotificationEntity.id))//存在通知，先删除
                     {
                         log.Info($"InCalluiNotifications key:{incallNotificationEntity.id} is already exists ,InCalluiNotifications length:${InCalluiNotifications.Count} ");
@@ -359,7 +359,7 @@ namespace toastNotification
                 else if (notificationType == 2)
                 {
                     log.Info($"ShowToast VerificationCode start");
-                    VerificationCodeNotificationEntity verificationCodeNotificationEntity = JsonConvert.DeserializeObject<VerificationCodeNotificationEntity>(gbkStr);
+                    VerificationCodeNotificationEntity verificationCodeNotificationEntity = JsonConvert.DeserializeObject<VerificationCodeNotificationEntity>(jsonStr);
 
                     // One-time-code toasts are keyed by the code itself, so the same code arriving
                     // twice replaces the earlier toast.
@@ -452,7 +452,7 @@ namespace toastNotification
                 else if (notificationType == 3)
                 {
                     log.Info($"ShowToast System  notification");
-                    NotificationSystemEntity notificationSystemEntity = JsonConvert.DeserializeObject<NotificationSystemEntity>(gbkStr);
+                    NotificationSystemEntity notificationSystemEntity = JsonConvert.DeserializeObject<NotificationSystemEntity>(jsonStr);
                     if (SystemNotifications.ContainsKey(notificationSystemEntity.Key))//存在通知，先删除
                     {
                         log.Info($"notification key:{notificationSystemEntity.Key} is already exists ,notifications length:${notifications.Count} ");
