@@ -29,8 +29,7 @@ namespace TelvoRix
             // SystemStyles is merged after the language dictionary, so on a duplicate key its
             // value wins.
             Application.Current.Resources.MergedDictionaries.Clear();
-            ResourceDictionary langRd = null;
-            langRd = (ResourceDictionary)LoadComponent(new Uri("/Uninstall;component/Source/Styles/" + Commonlib.SystemInfoes.GetCurrentLanguageForPic() + ".xaml", UriKind.Relative));
+            ResourceDictionary langRd = (ResourceDictionary)LoadComponent(new Uri("/Uninstall;component/Source/Styles/" + Commonlib.SystemInfoes.GetCurrentLanguageForPic() + ".xaml", UriKind.Relative));
             this.Resources.MergedDictionaries.Add(langRd);
             langRd = (ResourceDictionary)LoadComponent(new Uri("/Uninstall;component/Source/Styles/SystemStyles.xaml", UriKind.Relative));
             this.Resources.MergedDictionaries.Add(langRd);
@@ -47,17 +46,15 @@ namespace TelvoRix
                     window.Show();
                 }
             }
-            string strLoacalPath = "";
+            string strLocalPath = "";
             try
             {
-                RegDomain domain = RegDomain.LocalMachine;
-                string SubKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ConstDefine.ExeName + @"\";
                 Register register = new Register();
-                register.SubKey = SubKey;
-                register.Domain = domain;
+                register.SubKey = ConstDefine.UninstallKey;
+                register.Domain = RegDomain.LocalMachine;
                 // ?. leaves null when the value is absent, which the fallback below handles.
-                strLoacalPath = register.ReadRegeditKey("InstallLocation")?.ToString();
-                ConstDefine.InstallPath = strLoacalPath;
+                strLocalPath = register.ReadRegeditKey("InstallLocation")?.ToString();
+                ConstDefine.InstallPath = strLocalPath;
             }
             catch (Exception)
             {
@@ -79,13 +76,13 @@ namespace TelvoRix
 
             // Falls back to the running folder when the registry has no InstallLocation or the
             // read threw.
-            if (string.IsNullOrEmpty(strLoacalPath))
+            if (string.IsNullOrEmpty(strLocalPath))
             {
-                strLoacalPath = curPath;
+                strLocalPath = curPath;
             }
-            if (strLoacalPath.EndsWith(@"\"))
+            if (strLocalPath.EndsWith(@"\"))
             {
-                strLoacalPath = strLoacalPath.Substring(0, strLoacalPath.Length - 1);
+                strLocalPath = strLocalPath.Substring(0, strLocalPath.Length - 1);
             }
             // Runs only when started outside TEMP. It copies the exe and the Source folder to
             // TEMP\<ExeName>, starts that copy elevated and shuts down, so only the TEMP copy does
@@ -99,33 +96,21 @@ namespace TelvoRix
                 string originPath_interop = string.Format(@"{0}\{1}", curPath, interop);//安装文件的原始路径
                 string targetPath_setup = string.Format(@"{0}\" + ConstDefine.ExeName + @"\{1}", tempPath, setup);//安装引导文件的目标路径
                 string targetPath_interop = string.Format(@"{0}\" + ConstDefine.ExeName + @"\{1}", tempPath, interop);//安装引导文件的目标路径
-                try
+                string path = string.Format(@"{0}\" + ConstDefine.ExeName, tempPath);
+                if (!Directory.Exists(path))
                 {
-                    string path = string.Format(@"{0}\" + ConstDefine.ExeName, tempPath);
-                    if (!Directory.Exists(path))
-                    {
-                        Directory.CreateDirectory(path);
-                    }
+                    Directory.CreateDirectory(path);
                 }
-                finally
-                {
-                }
-                try
-                {
-                    //复制setup文件到temp目录下
-                    File.Copy(originPath_setup, targetPath_setup, true);
+                //复制setup文件到temp目录下
+                File.Copy(originPath_setup, targetPath_setup, true);
 
-                    CopyFile(string.Format(@"{0}\Source", curPath), string.Format(@"{0}\" + ConstDefine.ExeName + @"\Source", tempPath));
+                CopyFile(string.Format(@"{0}\Source", curPath), string.Format(@"{0}\" + ConstDefine.ExeName + @"\Source", tempPath));
 
-                    //从temp的setup开始运行
-                    PlayEXE(targetPath_setup, "\"" + strLoacalPath + "\" " + string.Join(" ", e.Args), tempPath);
-                    // Runs even when PlayEXE returned without starting anything (missing exe, or
-                    // elevation declined), so this instance always exits here.
-                    Application.Current.Shutdown();
-                }
-                finally
-                {
-                }
+                //从temp的setup开始运行
+                PlayEXE(targetPath_setup, "\"" + strLocalPath + "\" " + string.Join(" ", e.Args), tempPath);
+                // Runs even when PlayEXE returned without starting anything (missing exe, or
+                // elevation declined), so this instance always exits here.
+                Application.Current.Shutdown();
 
 
             }
