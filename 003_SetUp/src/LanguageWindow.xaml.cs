@@ -115,9 +115,9 @@ namespace SetUp
             // Seconds entered by the user, parsed with the current culture, become milliseconds:
             // "1" gives 1000 and "0.5" gives 500. Text that is not a number ends the click here,
             // after the folder exists but before any language is switched.
-            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+            if (!float.TryParse(textTimeSpan.Text, out float timeSpan))
                 return;
-            timspan *= 1000;
+            timeSpan *= 1000;
             // This is the same list built in the constructor. It is enumerated on the pool thread
             // while the combo box also holds it.
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
@@ -143,7 +143,7 @@ namespace SetUp
                         // The cast truncates, so "1.2345" waits 1234 ms. This wait comes after the
                         // switch and before the capture, so each window is shown in the new
                         // language for that long before it is saved.
-                        System.Threading.Thread.Sleep((int)timspan);
+                        System.Threading.Thread.Sleep((int)timeSpan);
                         if (shot)
                         {
                             // The file name is prefix + language + ".png", e.g. "main_" and
@@ -170,9 +170,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+            if (!float.TryParse(textTimeSpan.Text, out float timeSpan))
                 return;
-            timspan *= 1000;
+            timeSpan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -188,7 +188,7 @@ namespace SetUp
                         }));
                         
                         i++;
-                        System.Threading.Thread.Sleep((int)timspan);
+                        System.Threading.Thread.Sleep((int)timeSpan);
                         if (shot)
                         {
                             // Set inside the synchronous Invoke below, so it is assigned before
@@ -228,9 +228,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+            if (!float.TryParse(textTimeSpan.Text, out float timeSpan))
                 return;
-            timspan *= 1000;
+            timeSpan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -246,7 +246,7 @@ namespace SetUp
                         }));
 
                         i++;
-                        System.Threading.Thread.Sleep((int)timspan);
+                        System.Threading.Thread.Sleep((int)timeSpan);
                         if (shot)
                         {
                             BaseWindow win = null;
@@ -283,9 +283,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+            if (!float.TryParse(textTimeSpan.Text, out float timeSpan))
                 return;
-            timspan *= 1000;
+            timeSpan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -301,7 +301,7 @@ namespace SetUp
                         }));
 
                         i++;
-                        System.Threading.Thread.Sleep((int)timspan);
+                        System.Threading.Thread.Sleep((int)timeSpan);
                         if (shot)
                         {
                             BaseWindow win = null;
@@ -337,9 +337,9 @@ namespace SetUp
             {
                 Directory.CreateDirectory(tmpPath);
             }
-            if (!float.TryParse(textTimeSpan.Text, out float timspan))
+            if (!float.TryParse(textTimeSpan.Text, out float timeSpan))
                 return;
-            timspan *= 1000;
+            timeSpan *= 1000;
             var list = cmbxLang.ItemsSource as IEnumerable<string>;
             if (list != null)
             {
@@ -355,7 +355,7 @@ namespace SetUp
                         }));
 
                         i++;
-                        System.Threading.Thread.Sleep((int)timspan);
+                        System.Threading.Thread.Sleep((int)timeSpan);
                         if (shot)
                         {
                             BaseWindow win = null;
